@@ -1,0 +1,17 @@
+/*
+ * Sets one compositor attribute on a window handle through a native DWM call.
+ */
+using System.Runtime.InteropServices;
+
+public static class AiDwm
+{
+[DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
+public static extern int DwmSetWindowAttribute(nint h, int a, ref int v, int s);
+
+public static void Round(nint h)
+{
+int a = 2;
+// Four is the byte size of the int passed by reference.
+DwmSetWindowAttribute(h, 33, ref a, 4);
+}
+}
