@@ -39,6 +39,14 @@ public class OcrTests : IClassFixture<OcrFiles> {
         return bmp;
     }
 
+    [Fact]
+    public void TheSelfTestRunsTheStartUpToTheScriptEngine() {
+        Assert.Contains("Theme", File.ReadAllText(Path.Combine(files.Root, "config.json")));
+        Assert.StartsWith("#", File.ReadAllText(Path.Combine(files.Root, "glossary.txt")).TrimStart('\uFEFF'));
+        string outcome = File.ReadAllText(Path.Combine(files.Root, "self-test.txt"));
+        Assert.StartsWith("System.Exception: Application pipeline failed ---> System.NotSupportedException", outcome);
+    }
+
     static string Joined(CyvetiaResult result) {
         string text = "";
         foreach (var line in result.Lines) text += line.Text + "\n";
