@@ -364,7 +364,10 @@ public static class UpdateService
         }
         if (!inside || Path.GetFileName(full) != "ready.txt")
             throw new InvalidDataException("Invalid update confirmation path");
-        File.WriteAllText(full, CurrentVersion);
+        // Written beside the token and renamed into place, so Apply, which reads the token as soon
+        // as it exists, never sees it empty.
+        File.WriteAllText(full + ".tmp", CurrentVersion);
+        File.Move(full + ".tmp", full);
     }
 
     /// <summary>
