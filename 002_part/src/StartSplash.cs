@@ -11,6 +11,7 @@ using System.Windows.Forms;
 public static class StartSplash {
     static readonly object gate = new object();
     static Form splash;
+    static bool closed;
 
     /// <summary>
     /// Shows the pictures side by side; a null picture is left out.
@@ -23,8 +24,12 @@ public static class StartSplash {
                 if (png != null) panel.Controls.Add(new PictureBox { Image = Image.FromStream(new MemoryStream(png)), SizeMode = PictureBoxSizeMode.AutoSize });
             }
             form.Controls.Add(panel);
-            form.Load += delegate { form.ClientSize = panel.PreferredSize; };
-            lock (gate) splash = form;
+            // Published once its handle exists, so Close can reach it; a Close that came first
+            // closes it at once.
+            form.Load += delegate {
+                form.ClientSize = panel.PreferredSize;
+                lock (gate) { if (closed) form.BeginInvoke(new MethodInvoker(form.Close)); else splash = form; }
+            };
             Application.Run(form);
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
@@ -36,7 +41,7 @@ public static class StartSplash {
     /// </summary>
     public static void Close() {
         Form form;
-        lock (gate) { form = splash; splash = null; }
+        lock (gate) { form = splash; splash = null; closed = true; }
         if (form == null) return;
         try { form.BeginInvoke(new MethodInvoker(form.Close)); } catch {}
     }

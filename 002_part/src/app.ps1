@@ -367,6 +367,7 @@ function Step-AutoScan {
 function Show-Thanks {
     $thanks = New-Object ThanksForm
     $thanks.Text = 'Cyvetia Translate'; $thanks.FormBorderStyle = 'FixedToolWindow'; $thanks.TopMost = $true; $thanks.StartPosition = 'CenterScreen'
+    $thanks.Icon = [Drawing.Icon]::ExtractAssociatedIcon($appExePath)
     $panel = New-Object Windows.Forms.FlowLayoutPanel -Property @{ FlowDirection = 'TopDown'; AutoSize = $true; Padding = (New-Object Windows.Forms.Padding(12)) }
     if ($appDonateMessageBytes) { $panel.Controls.Add((New-Object Windows.Forms.Label -Property @{ Text = [Text.Encoding]::UTF8.GetString($appDonateMessageBytes); AutoSize = $true; MaximumSize = (New-Object Drawing.Size(360, 0)) })) }
     if ($appDonateQrBytes) { $panel.Controls.Add((New-Object Windows.Forms.PictureBox -Property @{ Image = [Drawing.Image]::FromStream((New-Object IO.MemoryStream(, $appDonateQrBytes))); SizeMode = 'AutoSize' })) }
