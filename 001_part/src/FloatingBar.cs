@@ -95,7 +95,6 @@ public class FloatingBar : ThanksForm {
             CloseButton.Show();
             ShowLogo(logoImage);
             ClientSize = expanded;
-            CloseButton.Left = ClientSize.Width - CloseButton.Width - 1;
         }
     }
 

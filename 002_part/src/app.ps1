@@ -201,6 +201,7 @@ function Select-ScreenArea($shot) {
     }
 }
 
+# Fonts handed in as bytes, else the named system font; the list keeps them alive.
 function New-FontFamily($fonts, [string]$fallback) {
     $collection = New-Object Drawing.Text.PrivateFontCollection
     foreach ($bytes in $fonts) {
