@@ -1,4 +1,4 @@
-# The user interface of Cyvetia Translate, run by Launcher on its STA thread with the values it hands
+# The user interface, run by Launcher on its STA thread with the values it hands
 # in (appDataRoot, appExePath, appShowEvent, ...). It draws a floating toolbar and a subtitle window
 # over the game; the program's C# services do the reading, updates and recording.
 Add-Type -AssemblyName System.Windows.Forms, System.Drawing
