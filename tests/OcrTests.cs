@@ -133,5 +133,11 @@ public class OcrTests : IClassFixture<OcrFiles> {
             CyvetiaOcr.Shutdown();
             Assert.Equal("Again", CyvetiaOcr.Read(line, "en", "line").Lines[0].Text);
         }
+        // Shutdown between a read's Get and its gate: the read goes on with new engines.
+        using (Bitmap frame = Lines(900, 120, Color.Black, Color.White, Color.Black, "DejaVu Sans", 40, "Read after shutdown")) {
+            CyvetiaOcr.ClearCache();
+            CyvetiaOcr.Trace = delegate(string step) { if (step.StartsWith("scan")) { CyvetiaOcr.Trace = null; CyvetiaOcr.Shutdown(); } };
+            try { Assert.Equal("Read after shutdown\n", Joined(CyvetiaOcr.ReadStory(frame, "en"))); } finally { CyvetiaOcr.Trace = null; }
+        }
     }
 }

@@ -131,9 +131,10 @@ public static class CyvetiaOcr {
     /// </summary>
     public static int Features = FeatureRank | FeatureEarlyStop | FeatureCleanGlyphs | FeatureRowCache | FeatureNoBlankFallback | FeatureTightRows | FeatureContrastInk | FeatureAdaptiveAccept | FeatureGrayGlyphs | FeatureBestOfFrames | FeatureWordVote | FeatureParallelRows | FeatureStrictJunk | FeatureTolerantCache | FeatureWordParts | FeatureShortRows | FeatureLetterConf | FeatureVowelWord;
     /// <summary>
-    /// One language's engines. Api is the main engine, used only under Gate; Idle holds extra
-    /// engines lent out by TakeExtra, Extra counts how many were built and Growing marks a
-    /// background build in progress, the last three read and written under the Idle lock.
+    /// One language's engines. Api is the main engine, used only under Gate and zeroed under Gate
+    /// and Idle once Shutdown deleted it; Idle holds extra engines lent out by TakeExtra, Extra
+    /// counts how many were built and Growing marks a background build in progress, the last three
+    /// read and written under the Idle lock.
     /// </summary>
     private sealed class Context
     {
@@ -510,18 +511,18 @@ public static class CyvetiaOcr {
                 for (;;) {
                     lock (c.Idle) { if (c.Extra >= PoolSize - 1) break; }
                     var a = NewApi(c.Code);
-                    lock (c.Idle) { c.Idle.Push(a); c.Extra++; }
+                    lock (c.Idle) { if (c.Api == IntPtr.Zero) { end(a); delete(a); break; } c.Idle.Push(a); c.Extra++; }
                 }
             } catch (Exception ex) { LastError = ex.Message; }
             finally { lock (c.Idle) { c.Growing = false; } }
         });
     }
     /// <summary>
-    /// Pushes lent engines back on the idle stack and empties the list, so a second call with the
-    /// same list returns nothing twice.
+    /// Pushes lent engines back on the idle stack, or deletes them once Shutdown closed the context,
+    /// and empties the list, so a second call with the same list returns nothing twice.
     /// </summary>
     private static void ReturnExtra(Context c, List<IntPtr> apis) {
-        lock (c.Idle) { foreach (var a in apis) c.Idle.Push(a); }
+        lock (c.Idle) { foreach (var a in apis) if (c.Api == IntPtr.Zero) { end(a); delete(a); } else c.Idle.Push(a); }
         apis.Clear();
     }
     // tesseract uses fopen/ifstream on this; non-ASCII paths fail there even in
@@ -558,12 +559,13 @@ public static class CyvetiaOcr {
     }
     /// <summary>
     /// Ends and deletes every idle and main engine of every language. Taking each Gate first waits
-    /// for a read that holds the main engine; the native libraries stay loaded, so a later Get
-    /// builds new engines.
+    /// for a read that holds the main engine; Api is then zeroed, so a read that got the context
+    /// before takes a new one and engines lent or built meanwhile are deleted when they come back.
+    /// The native libraries stay loaded, so a later Get builds new engines.
     /// </summary>
     public static void Shutdown() {
         lock (loadGate) {
-            foreach (var c in contexts.Values) lock (c.Gate) { end(c.Api); delete(c.Api); lock (c.Idle) { while (c.Idle.Count > 0) { var api = c.Idle.Pop(); end(api); delete(api); } c.Extra = 0; } }
+            foreach (var c in contexts.Values) lock (c.Gate) { end(c.Api); delete(c.Api); lock (c.Idle) { c.Api = IntPtr.Zero; while (c.Idle.Count > 0) { var api = c.Idle.Pop(); end(api); delete(api); } c.Extra = 0; } }
             contexts.Clear();
         }
     }
@@ -584,6 +586,7 @@ public static class CyvetiaOcr {
         var w = Stopwatch.StartNew();
         var context = Get(language);
         lock (context.Gate) {
+            if (context.Api == IntPtr.Zero) return Read(input, language, profile);
             using (var prepared = Prepare(input, profile)) {
                 int psm = profile == "line" ? 7 : profile == "vertical" ? 5 : Language(language) != "eng" && input.Height <= 600 ? 6 : 11;
                 var result = Run(context.Api, prepared, (double)input.Width / prepared.Width, (double)input.Height / prepared.Height, psm, Language(language));
@@ -731,6 +734,7 @@ public static class CyvetiaOcr {
         int passes=0;
         // One reader for every column, under this language's gate.
         lock (context.Gate) {
+        if (context.Api == IntPtr.Zero) return ReadVertical(input);
         foreach (var kg in kept) {
             // Checked only before a column starts, so the last column may run past 2.5 seconds.
             if (watch.ElapsedMilliseconds>2500) break;
@@ -1894,6 +1898,9 @@ public static class CyvetiaOcr {
             foreach (var api in extra) tasks.Add(Task.Factory.StartNew(() => work(api)));
             lock (context.Gate) {
                 try {
+                    // After a Shutdown since Get the frame is read again on new engines; the
+                    // finally blocks then wait for the lent engines and delete them.
+                    if (context.Api == IntPtr.Zero) return ReadStoryCore(input, language, budget, abortIfBusy);
                     work(context.Api);
                 } finally {
                     // Waiting in finally keeps crops and lent engines in use until every worker
