@@ -211,6 +211,8 @@ class Launcher {
             foreach (string f in new[]{"config.json","glossary.txt"}) { string p = Path.Combine(root,f); if (!File.Exists(p)) File.WriteAllText(p, ReadResource(f), new UTF8Encoding(true)); }
             UpdateService.Initialize(ReadResource("update-settings.json"), root, Assembly.GetExecutingAssembly().Location);
             if (!test) { CountOpen(root); StartHeartbeat(); }
+            // A result left by an earlier UI test is removed, so only this run's probe counts.
+            if (cli) File.Delete(Path.Combine(root, "translation-result.txt"));
             // Run blocks until the script finishes. The path after --update-started is passed on
             // only when it is the sole argument after the switch.
             Run(root, test, cli, args.Length == 2 && args[0] == "--update-started" ? args[1] : null);

@@ -88,7 +88,8 @@ public static class LibraryService
         if (String.IsNullOrEmpty(url) || String.IsNullOrEmpty(UpdateService.PublicKeyValue)) return;
         lock (gate)
         {
-            if (work != null && !work.IsCompleted) return;
+            // State is claimed here, so a second call before work is stored also returns.
+            if (work != null && !work.IsCompleted || state == "Checking") return;
             state = "Checking";
             error = "";
         }
