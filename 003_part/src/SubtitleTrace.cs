@@ -140,8 +140,9 @@ public static class SubtitleTrace
             // If no JPEG encoder is found, jpeg stays null and Save falls back to the default JPEG
             // save.
             foreach (var encoder in ImageCodecInfo.GetImageEncoders()) if (encoder.MimeType == "image/jpeg") jpeg = encoder;
-            // Overwrites root\latest.txt with the newest session folder path.
-            File.WriteAllText(Path.Combine(root, "latest.txt"), Directory, new UTF8Encoding(true));
+            // Overwrites root\latest.txt with the newest session folder path; when that fails, the
+            // events log is closed before the exception goes on.
+            try { File.WriteAllText(Path.Combine(root, "latest.txt"), Directory, new UTF8Encoding(true)); } catch { log.Dispose(); throw; }
             Status("recording");
             // A background thread does not keep the process alive. It is started only by Start,
             // after the session is published.
