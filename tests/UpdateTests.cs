@@ -35,7 +35,7 @@ public class UpdateHost : IDisposable {
         string output = Path.Combine(Temp(), "GameTranslate13.exe");
         var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.Web.Extensions.dll" }, output) { GenerateExecutable = true, CompilerOptions = confirm ? "/define:CONFIRM" : "" };
         string main = File.ReadAllText(Path.Combine(Repo, "tests/NewBuild.cs.txt")).Replace("VERSION", "\"" + version + "\"");
-        var result = new CSharpCodeProvider().CompileAssemblyFromSource(options, main, File.ReadAllText(Path.Combine(Repo, "002_part/src/UpdateService.cs")), File.ReadAllText(Path.Combine(Repo, "002_part/src/UpdateModels.cs")));
+        var result = new CSharpCodeProvider().CompileAssemblyFromSource(options, main, File.ReadAllText(Path.Combine(Repo, "src/UpdateService.cs")), File.ReadAllText(Path.Combine(Repo, "src/UpdateModels.cs")));
         if (result.Errors.HasErrors) throw new Exception(result.Errors[0].ToString());
         return output;
     }

@@ -1,7 +1,7 @@
 # Checks the UI script with PowerShell 7: it parses, defines what Launcher's test texts call, holds
 # the texts Launcher finds or replaces, and its text functions give the expected results.
 $ErrorActionPreference = 'Stop'
-$path = Join-Path $PSScriptRoot '../002_part/src/app.ps1'
+$path = Join-Path $PSScriptRoot '../src/app.ps1'
 $source = [IO.File]::ReadAllText($path)
 $tokens = $null; $errors = $null
 $ast = [System.Management.Automation.Language.Parser]::ParseFile($path, [ref]$tokens, [ref]$errors)
