@@ -792,14 +792,14 @@ public static class CyvetiaOcr {
                     // rectangle is the used marks' box in input coordinates.
                     var r=Run(context.Api, scaled, 1.0, 1.0, 5, "jpn_vert");
                     passes++;
-                    var sb2=new StringBuilder(); double cf=0; int ln=0;
+                    var joined=new StringBuilder(); double weighted=0; int chars=0;
                     // Spaces are removed and confidence is weighted by character count: lines of 4
                     // characters at 80 and 2 at 50 give 70.
-                    foreach (var l in r.Lines) { string t=l.Text.Replace(" ",""); sb2.Append(t); cf+=l.Confidence*t.Length; ln+=t.Length; }
-                    if (ln==0) continue;
-                    float conf=(float)(cf/ln);
+                    foreach (var l in r.Lines) { string t=l.Text.Replace(" ",""); joined.Append(t); weighted+=l.Confidence*t.Length; chars+=t.Length; }
+                    if (chars==0) continue;
+                    float conf=(float)(weighted/chars);
                     var rect=new CyvetiaRect{ X=uL, Y=uT, Width=w, Height=h };
-                    string text=sb2.ToString();
+                    string text=joined.ToString();
                     if (Trace!=null) Trace("block "+uL+","+uT+" "+w+"x"+h+" col "+maxRun+" marks "+used.Count+" conf "+(int)conf+" "+text);
                     lines.Add(new CyvetiaLine { Text=text, Confidence=conf, Words=new[]{ new CyvetiaWord{ Text=text, Confidence=conf, BoundingRect=rect } } });
                 }
@@ -841,7 +841,7 @@ public static class CyvetiaOcr {
         try { Marshal.Copy(data.Scan0, px, 0, px.Length); } finally { bmp.UnlockBits(data); bmp.Dispose(); }
         var ink = new bool[w * h];
         var horizontal = new bool[w * h];
-        var vertical = new bool[w * h];
+        var bright = new bool[w * h];
         var lum = new byte[w * h];
         for (int y = 0; y < h; y++) {
             for (int x = 0; x < w; x++) {
@@ -887,7 +887,7 @@ public static class CyvetiaOcr {
                 bool ok = (mx - mn) < GreyBand ? (mx >= maxv && mn >= minv)
                     : (mx >= 145 && mn >= 80) || (mx >= 170 && (mx - mn) >= 90);
                 if (ok) {
-                    if (ink[y * w + x]) vertical[y * w + x] = true;
+                    if (ink[y * w + x]) bright[y * w + x] = true;
                     else if (contrast) {
                     // Away from dark ink, a bright pixel still counts when a
                     // pixel at least 70 levels darker lies within two pixels.
@@ -898,7 +898,7 @@ public static class CyvetiaOcr {
                             bool hit=false;
                             for (int yy=Math.Max(0,y-2); yy<=Math.Min(h-1,y+2) && !hit; yy++) { int rr=yy*w;
                                 for (int xx=Math.Max(0,x-2); xx<=Math.Min(w-1,x+2); xx++) if (lum[rr+xx]<=limit){hit=true;break;} }
-                            vertical[y*w+x]=hit;
+                            bright[y*w+x]=hit;
                         }
                     }
                 }
@@ -909,14 +909,14 @@ public static class CyvetiaOcr {
         var label = scan.Label;
         // -1 marks pixels outside any part; every other label is an index into scan.Parts.
         for (int i = 0; i < label.Length; i++) label[i] = -1;
-        // 8-connected flood fill; each pixel is cleared from vertical as it is queued, so it is
+        // 8-connected flood fill; each pixel is cleared from bright as it is queued, so it is
         // visited once. Every component goes into scan.Parts, but only those passing the size
         // filters below reach the bands.
-        for (int start = 0; start < vertical.Length; start++) {
-            if (!vertical[start]) continue;
+        for (int start = 0; start < bright.Length; start++) {
+            if (!bright[start]) continue;
             int head = 0, tail = 1;
             pixels[0] = start;
-            vertical[start] = false;
+            bright[start] = false;
             int L = start % w, R = L, T = start / w, Bm = T;
             int id = scan.Parts.Count;
             label[start] = id;
@@ -927,7 +927,7 @@ public static class CyvetiaOcr {
                 for (int yy = Math.Max(0, y - 1); yy <= Math.Min(h - 1, y + 1); yy++) {
                     for (int xx = Math.Max(0, x - 1); xx <= Math.Min(w - 1, x + 1); xx++) {
                         int q = yy * w + xx;
-                        if (vertical[q]) { vertical[q] = false; label[q] = id; pixels[tail++] = q; }
+                        if (bright[q]) { bright[q] = false; label[q] = id; pixels[tail++] = q; }
                     }
                 }
             }
@@ -968,11 +968,11 @@ public static class CyvetiaOcr {
         }
         var rows = new List<Row>();
         var full=new Rectangle(0,0,w,h);
-        Func<Rectangle,bool> ow=null;
+        Func<Rectangle,bool> outlined=null;
         // Outlined-frame test on a box clipped to the frame; boxes under 8 pixels either way fail.
         // It stays null when FeatureShortRows is off, which disables every rescue and short row
         // below.
-        if (On(FeatureShortRows)) ow = delegate(Rectangle b) { var i=Rectangle.Intersect(b,full); return i.Width>=8 && i.Height>=8 && OutlinedPx(px,stride,i); };
+        if (On(FeatureShortRows)) outlined = delegate(Rectangle b) { var i=Rectangle.Intersect(b,full); return i.Width>=8 && i.Height>=8 && OutlinedPx(px,stride,i); };
         foreach (var b in bands) {
             b.Glyphs.Sort(delegate(Glyph a, Glyph c) { return a.Bounds.Left.CompareTo(c.Bounds.Left); });
             var run = new List<Glyph>();
@@ -984,18 +984,18 @@ public static class CyvetiaOcr {
                 double gap = Math.Max(45, b.Height * 2.5);
                 if (run.Count > 0 && g.Bounds.Left - last > gap) {
                     if (!On(FeatureWordParts) || !Bridged(scan.Parts, last, g.Bounds.Left, b.Center, b.Height, gap)) {
-                        AddRun(rows, run, w, h, ow);
+                        AddRun(rows, run, w, h, outlined);
                         run.Clear();
                     }
                 }
                 run.Add(g);
                 last = Math.Max(last, g.Bounds.Right);
             }
-            AddRun(rows, run, w, h, ow);
+            AddRun(rows, run, w, h, outlined);
         }
         // Measure fills Core and Aligned, which Tighten and the ranking rely on.
         foreach (var r in rows) Measure(r);
-        if (On(FeatureTightRows)) rows = Tighten(rows, w, h, parts, ow);
+        if (On(FeatureTightRows)) rows = Tighten(rows, w, h, parts, outlined);
         if (On(FeatureRank)) {
             rows.RemoveAll(delegate(Row r) {
                 // Rows with fewer than two aligned glyphs go unless an outlined
@@ -1003,7 +1003,7 @@ public static class CyvetiaOcr {
                 if (r.Aligned >= 2) return r.Short && r.Aligned<3;
                 // A row rescued here, at most 130 tall and at least 1.2 times as wide as tall, is
                 // later read with the fill profile first in ReadRow.
-                if (ow != null && r.Box.Height<=130 && r.Box.Width >= 1.2*r.Box.Height && ow(r.Box)) { r.Rescue=true; return false; }
+                if (outlined != null && r.Box.Height<=130 && r.Box.Width >= 1.2*r.Box.Height && outlined(r.Box)) { r.Rescue=true; return false; }
                 return true;
             });
             // Most aligned glyphs first; ties go to the box that is wider relative to its height.
@@ -1038,7 +1038,7 @@ public static class CyvetiaOcr {
     }
     // Join rows that share a baseline and glyph height, then fit each row's
     // box to the glyphs on its level.
-    private static List<Row> Tighten(List<Row> rows, int w, int h, List<Glyph> all, Func<Rectangle,bool> ow) {
+    private static List<Row> Tighten(List<Row> rows, int w, int h, List<Glyph> all, Func<Rectangle,bool> outlined) {
         // Left to right, a row joins the first earlier output row whose core baseline lies within
         // max(2, 0.2 × level), whose glyph height is at least 0.7 of the larger, and whose core
         // ends at most six glyph heights to its left; the joined row is measured again.
@@ -1070,7 +1070,7 @@ public static class CyvetiaOcr {
                 }
                 double body=r.GlyphHeight; int top=t, bottom=bt;
                 // A rescued or outlined row counts as wide only when the outline test is enabled.
-                bool wide = ow != null && (r.Rescue || ow(r.Box));
+                bool wide = outlined != null && (r.Rescue || outlined(r.Box));
                 double wideBody=body, extraAbove=0, maxHeight=2.2*body+2;
                 if (wide) {
                     // A wide outlined row takes its display size from its own
@@ -1143,7 +1143,7 @@ public static class CyvetiaOcr {
     /// Turns a run of parts into a row, or merges it into one already found. Runs under 10 pixels
     /// tall or under 4% filled are dropped.
     /// </summary>
-    private static void AddRun(List<Row> output, List<Glyph> run, int width, int height, Func<Rectangle,bool> ow) {
+    private static void AddRun(List<Row> output, List<Glyph> run, int width, int height, Func<Rectangle,bool> outlined) {
         if (run.Count == 0) return;
         var b = run[0].Bounds;
         int pixels = 0;
@@ -1157,14 +1157,14 @@ public static class CyvetiaOcr {
             // A few glyphs in a long flat or very low box count only inside an
             // outlined frame.
             if (b.Width > 4 * b.Height || b.Height < 12) {
-                if (ow != null && b.Height >= 14 && b.Width <= 12*b.Height && ow(Rectangle.FromLTRB(b.Left-4,b.Top-4,b.Right+4,b.Bottom+4)))
+                if (outlined != null && b.Height >= 14 && b.Width <= 12*b.Height && outlined(Rectangle.FromLTRB(b.Left-4,b.Top-4,b.Right+4,b.Bottom+4)))
                     rescue = true;
                 else return;
             }
         } else if (b.Width < Math.Max(65, 4 * b.Height)) {
             // A narrow run stays, as a short row, only where outlined rows are
             // looked for and it is not too narrow.
-            if (ow != null && b.Width>=Math.Max(65.0,2.4*b.Height)) shortRun=true;
+            if (outlined != null && b.Width>=Math.Max(65.0,2.4*b.Height)) shortRun=true;
             else return;
         }
         // Pads by 10 pixels sideways and 6 vertically, clamped to the frame.
@@ -1197,7 +1197,7 @@ public static class CyvetiaOcr {
         for (int y=0;y<H;y++) for (int x=0;x<W;x++) {
             int o=y*st+x*4; ink[y*W+x]=Math.Max(px[o],Math.Max(px[o+1],px[o+2]))>=150;
         }
-        var part = new int[W*H]; var frames = new List<double>();
+        var part = new int[W*H]; var ratios = new List<double>();
         for (int s=0;s<ink.Length;s++) {
             if (!ink[s]) continue;
             int head=0, tail=1; part[0]=s; ink[s]=false;
@@ -1211,11 +1211,11 @@ public static class CyvetiaOcr {
                 }
             }
             int ch=maxY-minY+1, cw=maxX-minX+1;
-            if (ch>=0.33*H && ch<0.95*H && cw<2*ch && tail>=8) frames.Add((double)cw/ch);
+            if (ch>=0.33*H && ch<0.95*H && cw<2*ch && tail>=8) ratios.Add((double)cw/ch);
         }
-        if (frames.Count<4) return false;
-        frames.Sort();
-        return frames[frames.Count/2]<0.48;
+        if (ratios.Count<4) return false;
+        ratios.Sort();
+        return ratios[ratios.Count/2]<0.48;
     }
     // Parts inside the row box on the core band, neither too tall nor too wide.
     private static bool[] KeepParts(Scan scan, Row row) {
@@ -1340,12 +1340,12 @@ public static class CyvetiaOcr {
     }
     // Compares a cached letter mask with the current one after the best shift of
     // up to two pixels: overall difference and the worst letter-wide window.
-    private static bool SameLetters(bool[] cm, Rectangle cb, Rectangle box, bool[] mask, double gh, out double rowDiff, out double windowDiff) {
-        var area = Rectangle.Union(cb, box);
+    private static bool SameLetters(bool[] cachedMask, Rectangle cachedBox, Rectangle box, bool[] mask, double glyphHeight, out double rowDiff, out double windowDiff) {
+        var area = Rectangle.Union(cachedBox, box);
         rowDiff = 1; windowDiff = 1;
         int best = int.MaxValue, bestX = 0, bestY = 0;
         int before = 0, now = 0;
-        foreach (bool v in cm) if (v) before++;
+        foreach (bool v in cachedMask) if (v) before++;
         foreach (bool v in mask) if (v) now++;
         // A large ink count change rejects at once: 500 against 440 differs by 60, within 0.12 ×
         // 500 + 2 = 62, so the comparison goes on.
@@ -1359,7 +1359,7 @@ public static class CyvetiaOcr {
         var rowsBefore = new int[area.Height + 4]; var rowsNow = new int[area.Height + 4];
         for (int y = area.Top; y < area.Bottom; y++) {
             for (int x = area.Left; x < area.Right; x++) {
-                if (At(cm, cb, x, y)) { colsBefore[x - area.Left + 2]++; rowsBefore[y - area.Top + 2]++; }
+                if (At(cachedMask, cachedBox, x, y)) { colsBefore[x - area.Left + 2]++; rowsBefore[y - area.Top + 2]++; }
                 if (At(mask, box, x, y)) { colsNow[x - area.Left + 2]++; rowsNow[y - area.Top + 2]++; }
             }
         }
@@ -1378,7 +1378,7 @@ public static class CyvetiaOcr {
             int diff = 0;
             for (int y = area.Top; y < area.Bottom; y++)
                 for (int x = area.Left; x < area.Right; x++)
-                    if (At(cm, cb, x, y) != At(mask, box, x + shift[0], y + shift[1])) diff++;
+                    if (At(cachedMask, cachedBox, x, y) != At(mask, box, x + shift[0], y + shift[1])) diff++;
             if (diff < best) { best = diff; bestX = shift[0]; bestY = shift[1]; }
             if (shiftX == 0 && shiftY == 0) break;
         }
@@ -1386,7 +1386,7 @@ public static class CyvetiaOcr {
         int totalBefore = 0, totalNow = 0;
         for (int y = area.Top; y < area.Bottom; y++) {
             for (int x = area.Left; x < area.Right; x++) {
-                bool was = At(cm, cb, x, y), isNow = At(mask, box, x + bestX, y + bestY);
+                bool was = At(cachedMask, cachedBox, x, y), isNow = At(mask, box, x + bestX, y + bestY);
                 int column = x - area.Left;
                 if (was) { inkBefore[column]++; totalBefore++; }
                 if (isNow) { inkNow[column]++; totalNow++; }
@@ -1398,7 +1398,7 @@ public static class CyvetiaOcr {
         // Windows are 0.8 glyph heights wide, stepped by half that, and count only with max(6,
         // height) ink pixels: a height of 20 gives windows 16 wide, a step of 8 and at least 20
         // pixels.
-        int span = Math.Max(4, (int)(0.8 * gh)), step = Math.Max(2, span / 2), least = Math.Max(6, (int)gh);
+        int span = Math.Max(4, (int)(0.8 * glyphHeight)), step = Math.Max(2, span / 2), least = Math.Max(6, (int)glyphHeight);
         windowDiff = 0;
         for (int start = 0; start < area.Width; start += step) {
             int a = 0, b = 0, c = 0;
@@ -1624,8 +1624,8 @@ public static class CyvetiaOcr {
                 for (int xx=Math.Max(0,x-2); xx<=Math.Min(W-1,x+2); xx++) if (black[yy*W+xx]) { touch=true; break; }
             if (touch) got++;
         }
-        int strayDark=W*H-nW-nB;
-        return got>=0.5*nW && nB<=3*nW && strayDark>=0.4*W*H;
+        int midTones=W*H-nW-nB;
+        return got>=0.5*nW && nB<=3*nW && midTones>=0.4*W*H;
     }
     /// <summary>
     /// Any non-ASCII letter counts at once. Otherwise it needs a word of three or more letters with
@@ -1762,13 +1762,13 @@ public static class CyvetiaOcr {
         if (first!=null) return first;
         // A busy scene is read twice, with the normal and the loose colour
         // thresholds, and the two readings are merged.
-        var plain=ReadStoryCore(input, language, 650L, false);
-        CyvetiaResult strict;
+        var normal=ReadStoryCore(input, language, 650L, false);
+        CyvetiaResult loosened;
         loose = true;
-        try { strict=ReadStoryCore(input, language, 450L, false); } finally { loose = false; }
+        try { loosened=ReadStoryCore(input, language, 450L, false); } finally { loose = false; }
         // The reading taken with loose thresholds fills MergeReadings' first parameter and the
         // normal one its second.
-        return MergeReadings(strict,plain);
+        return MergeReadings(loosened,normal);
     }
     /// <summary>
     /// Vertical centre of a line's first word; 0 without words.
@@ -1799,19 +1799,19 @@ public static class CyvetiaOcr {
     static bool NameLead(string t) { return Regex.IsMatch(t,@"^[A-Z][A-Za-z'’ ]{1,18}:\s"); }
     // Lines of the two readings at the same height are one row; the better
     // quality reading wins, and rows only one reading found are kept.
-    static CyvetiaResult MergeReadings(CyvetiaResult plain, CyvetiaResult strict) {
-        var chosen=new List<CyvetiaLine>(); var taken=new bool[strict.Lines.Length];
+    static CyvetiaResult MergeReadings(CyvetiaResult first, CyvetiaResult second) {
+        var chosen=new List<CyvetiaLine>(); var taken=new bool[second.Lines.Length];
         // Each first-parameter line pairs with the first unused second-parameter line whose centre
         // is within 0.7 of the larger height: centres 100 and 108 with heights of 20 match, as 8 <
         // 14.
-        foreach (var a in plain.Lines) {
+        foreach (var a in first.Lines) {
             int b=-1;
-            for (int i=0;i<strict.Lines.Length;i++)
-                if (!taken[i] && Math.Abs(MidY(a)-MidY(strict.Lines[i]))<0.7*Math.Max(HighY(a),HighY(strict.Lines[i]))) { b=i; break; }
+            for (int i=0;i<second.Lines.Length;i++)
+                if (!taken[i] && Math.Abs(MidY(a)-MidY(second.Lines[i]))<0.7*Math.Max(HighY(a),HighY(second.Lines[i]))) { b=i; break; }
             // Lines without a partner are kept as they are.
             if (b<0) { chosen.Add(a); continue; }
             taken[b]=true;
-            var J=strict.Lines[b];
+            var J=second.Lines[b];
             // The better Quality wins; a tie keeps the first-parameter line.
             var pick=Quality(J)>Quality(a)?J:a;
             var other=pick==a?J:a;
@@ -1819,10 +1819,10 @@ public static class CyvetiaOcr {
             if (NameLead(other.Text) && !NameLead(pick.Text) && Quality(other)>=Quality(pick)-12 && other.Text.Length>=pick.Text.Length) pick=other;
             chosen.Add(pick);
         }
-        for (int i=0;i<strict.Lines.Length;i++) if (!taken[i]) chosen.Add(strict.Lines[i]);
+        for (int i=0;i<second.Lines.Length;i++) if (!taken[i]) chosen.Add(second.Lines[i]);
         // Lines run top to bottom; times and passes of both readings add up.
         chosen.Sort(delegate(CyvetiaLine x,CyvetiaLine y){return MidY(x).CompareTo(MidY(y));});
-        return new CyvetiaResult{Lines=chosen.ToArray(), ElapsedMs=plain.ElapsedMs+strict.ElapsedMs, Passes=plain.Passes+strict.Passes};
+        return new CyvetiaResult{Lines=chosen.ToArray(), ElapsedMs=first.ElapsedMs+second.ElapsedMs, Passes=first.Passes+second.Passes};
     }
     // abortIfBusy: return null when the scene holds too many parts for its area.
     private static CyvetiaResult ReadStoryCore(Bitmap input, string language, long budget, bool abortIfBusy) {
@@ -1938,8 +1938,8 @@ public static class CyvetiaOcr {
         // Lines are ordered by the top of their first word, or by the row top when they have no
         // words.
         entries.Sort(delegate(KeyValuePair<double,CyvetiaLine> a,KeyValuePair<double,CyvetiaLine> b){return a.Key.CompareTo(b.Key);});
-        var lines2=new List<CyvetiaLine>(); foreach (var e in entries) lines2.Add(e.Value);
-        return new CyvetiaResult { Lines=lines2.ToArray(), ElapsedMs=watch.ElapsedMilliseconds, Passes=passes };
+        var sorted=new List<CyvetiaLine>(); foreach (var e in entries) sorted.Add(e.Value);
+        return new CyvetiaResult { Lines=sorted.ToArray(), ElapsedMs=watch.ElapsedMilliseconds, Passes=passes };
     }
     /// <summary>
     /// Returns -100 for no lines. Otherwise character-weighted confidence, plus 0.15 per character
