@@ -113,8 +113,8 @@ class Launcher {
         // --ui-test drives the real interface with a probe timer, and --self-test runs scripted
         // checks without showing windows. Both read the data folder from args[1] and skip the
         // mutex, splash, migration, JSON repair and usage reporting.
-        bool cli = args.Length > 0 && args[0] == "--ui-test";
-        bool test = cli || (args.Length > 0 && args[0] == "--self-test");
+        bool uiTest = args.Length > 0 && args[0] == "--ui-test";
+        bool test = uiTest || (args.Length > 0 && args[0] == "--self-test");
         if (!test) NetworkFix.Start(new string[] { "translate.googleapis.com", "updates.example" });
         // The update path needs exactly four arguments: the switch, an integer and two strings for
         // UpdateService.Apply. Any other count throws after Initialize. Every failure is written
@@ -142,9 +142,9 @@ class Launcher {
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs error) {
             try {
-                string lerror = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GameTranslate13");
-                Directory.CreateDirectory(lerror);
-                File.AppendAllText(Path.Combine(lerror, "thread-error.txt"), DateTime.Now.ToString("s") + " " + error.Exception + "\r\n\r\n");
+                string logRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GameTranslate13");
+                Directory.CreateDirectory(logRoot);
+                File.AppendAllText(Path.Combine(logRoot, "thread-error.txt"), DateTime.Now.ToString("s") + " " + error.Exception + "\r\n\r\n");
             } catch {}
         };
         Mutex instance = null; bool owned = false;
@@ -212,14 +212,14 @@ class Launcher {
             UpdateService.Initialize(ReadResource("update-settings.json"), root, Assembly.GetExecutingAssembly().Location);
             if (!test) { CountOpen(root); StartHeartbeat(); }
             // A result left by an earlier UI test is removed, so only this run's probe counts.
-            if (cli) File.Delete(Path.Combine(root, "translation-result.txt"));
+            if (uiTest) File.Delete(Path.Combine(root, "translation-result.txt"));
             // Run blocks until the script finishes. The path after --update-started is passed on
             // only when it is the sole argument after the switch.
-            Run(root, test, cli, args.Length == 2 && args[0] == "--update-started" ? args[1] : null);
+            Run(root, test, uiTest, args.Length == 2 && args[0] == "--update-started" ? args[1] : null);
             // The UI test passes only if its probe wrote translation-result.txt while the quick
             // result was shown.
-            if (cli && !File.Exists(Path.Combine(root, "translation-result.txt"))) throw new Exception("UI translation test did not produce translated text");
-            if (test) File.WriteAllText(Path.Combine(root, "self-test.txt"), cli ? "PASS: real UI timers, F2 image OCR and live Thai translation, fold/unfold and clean shutdown." : "PASS: embedded script parsed, native UI compiled, hidden lifetime host, no main menu, ordered hotkeys, single-screen startup, pause/resume, voice toggle and all five subtitle sizes.");
+            if (uiTest && !File.Exists(Path.Combine(root, "translation-result.txt"))) throw new Exception("UI translation test did not produce translated text");
+            if (test) File.WriteAllText(Path.Combine(root, "self-test.txt"), uiTest ? "PASS: real UI timers, F2 image OCR and live Thai translation, fold/unfold and clean shutdown." : "PASS: embedded script parsed, native UI compiled, hidden lifetime host, no main menu, ordered hotkeys, single-screen startup, pause/resume, voice toggle and all five subtitle sizes.");
         } catch (Exception ex) {
             // Any startup exception is written in full: to self-test.txt in tests, overwriting any
             // PASS text, otherwise to startup-error.txt. The splash is then closed and the exit
