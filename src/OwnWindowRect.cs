@@ -11,23 +11,23 @@ using System.Runtime.InteropServices;
 static public class OwnWindowRect {
 
     [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-    private static extern bool GetWindowRect (nint h, out R r);
+    private static extern bool GetWindowRect (nint h, out Rect r);
 
     public static Rectangle Get (nint h) {
-        R r;
-        // The edge checks run only after a successful call; for example, L=10 and Rt=10 give zero
-        // width, so the result is Empty.
-        if (!GetWindowRect (h, out r) || r.Rt <= r.L || r.B <= r.T) {
+        Rect r;
+        // The edge checks run only after a successful call; for example, Left=10 and Right=10 give
+        // zero width, so the result is Empty.
+        if (!GetWindowRect (h, out r) || r.Right <= r.Left || r.Bottom <= r.Top) {
             return Rectangle.Empty;
         }
-        return Rectangle.FromLTRB (r.L, r.T, r.Rt, r.B);
+        return Rectangle.FromLTRB (r.Left, r.Top, r.Right, r.Bottom);
     }
 
     /// <summary>
     /// Field order must stay left, top, right, bottom to match the native RECT layout filled
     /// through the out parameter.
     /// </summary>
-    private struct R {
-        public int L, T, Rt, B;
+    private struct Rect {
+        public int Left, Top, Right, Bottom;
     }
 }
