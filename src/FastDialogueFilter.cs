@@ -26,7 +26,7 @@ public static class FastDialogueFilter {
             // Stride and pixels advance four bytes at a time.
             byte[] p = new byte[data.Stride * data.Height];
             Marshal.Copy(data.Scan0, p, 0, p.Length);
-            int darkPixels = 0;
+            int brightPixels = 0;
             for (int y = 0; y < bitmap.Height; y++) {
                 int xpos = 0;
                 int i = y * data.Stride;
@@ -36,7 +36,7 @@ public static class FastDialogueFilter {
                     // This test must match the one in the writing pass, or the accepted density
                     // would not describe the mask produced.
                     if (max >= 150 && min >= 120 && (max - min) <= 65) {
-                        darkPixels++;
+                        brightPixels++;
                     }
                     xpos++;
                     i += 4;
@@ -45,7 +45,7 @@ public static class FastDialogueFilter {
             // Math.Max(1, ...) avoids dividing by zero on an empty bitmap. With 10000 pixels at
             // least 5 must qualify, since 5/10000 equals 0.0005 and is not below it; this method
             // has no upper bound.
-            double density = (double)darkPixels / (double)Math.Max(1, bitmap.Width * bitmap.Height);
+            double density = (double)brightPixels / Math.Max(1, bitmap.Width * bitmap.Height);
             if (density < 0.0005) {
                 return false;
             }
@@ -147,7 +147,7 @@ public static class FastDialogueFilter {
 
             // The size check guarantees at least 128 pixels, so no zero guard is needed; the 0.25
             // ceiling rejects frames that are mostly bright-near-dark.
-            double density = (double)forecolor / (double)(w * h);
+            double density = (double)forecolor / (w * h);
             if (density < 0.0005 || density > 0.25) {
                 return false;
             }
@@ -181,20 +181,20 @@ public static class FastDialogueFilter {
         try {
             byte[] p = new byte[data.Stride * data.Height];
             Marshal.Copy(data.Scan0, p, 0, p.Length);
-            int darkPixels = 0;
+            int brightPixels = 0;
             for (int y = 0; y < bitmap.Height; y++) {
                 int xpos = 0;
                 int i = y * data.Stride;
                 while (xpos < bitmap.Width) {
                     int max = Math.Max(p[i], Math.Max(p[i + 1], p[i + 2]));
                     if (max >= 170) {
-                        darkPixels++;
+                        brightPixels++;
                     }
                     xpos++;
                     i += 4;
                 }
             }
-            double density = (double)darkPixels / (double)Math.Max(1, bitmap.Width * bitmap.Height);
+            double density = (double)brightPixels / Math.Max(1, bitmap.Width * bitmap.Height);
             if (density < 0.0005 || density > 0.35) {
                 return false;
             }

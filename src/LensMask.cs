@@ -34,7 +34,7 @@ public static class LensMask
         int st = bd.Stride;
 
         byte[] lum = new byte[W * H];
-        bool[] palef = new bool[W * H];
+        bool[] neutral = new bool[W * H];
         for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
         {
             // Format32bppArgb stores each pixel as the bytes B, G, R, A, so those offsets come
@@ -43,7 +43,7 @@ public static class LensMask
             // The weights add up to 1000, so the result stays within 0–255; R=G=B=200 gives 200.
             lum[y * W + x] = (byte)((299 * R + 587 * G + 114 * B) / 1000);
             // For example, (200,180,160) spans 40 and counts as neutral.
-            palef[y * W + x] = Math.Max(R, Math.Max(G, B)) - Math.Min(R, Math.Min(G, B)) <= 45;
+            neutral[y * W + x] = Math.Max(R, Math.Max(G, B)) - Math.Min(R, Math.Min(G, B)) <= 45;
         }
 
         int[] cnt = new int[w * h];
@@ -51,7 +51,7 @@ public static class LensMask
         for (int y = 2; y < H - 2; y++) for (int x = 2; x < W - 2; x++)
         {
             int i = y * W + x, L = lum[i];
-            if (L < 170 || !palef[i]) continue;           // bright AND colour-neutral
+            if (L < 170 || !neutral[i]) continue;         // bright AND colour-neutral
             // For example, L=200 gives 110.
             byte dk = (byte)(L * 55 / 100);               // neighbour as dark as ~55 % of this one
             if (Thin(lum, i, 1, x, W, dk) || Thin(lum, i, W, y, H, dk))   // stroke thin along either axis
