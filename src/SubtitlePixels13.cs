@@ -24,7 +24,6 @@ public sealed class SubtitlePixels13 {
     private byte[] scratch;
     private int lastWidth;
     private int lastHeight;
-    private static WaitCallback disposeCallback;
 
     // Disposes the worker on a thread-pool thread, ignoring any exception.
     public static void DisposeWorkerAsync(IDisposable worker) {
